@@ -40,7 +40,7 @@ namespace Updater
                     }
                 }
                 // Extract update files.
-                ZipFile.ExtractToDirectory(updateFilePath, outputDir);
+                ZipFile.ExtractToDirectory(updateFilePath, outputDir, true);
                 Console.WriteLine("Update installed successfully!");
 
                 // Delete the update file.

@@ -43,6 +43,7 @@ public class UpdaterTests
     {
         string dir = NewAppDir();
         File.WriteAllText(Path.Combine(dir, "old.txt"), "old");
+        File.WriteAllText(Directory.CreateDirectory(Path.Combine(dir, "docs")).FullName + "/readme.txt", "old");
         MakeZip(Path.Combine(dir, "update.zip"), "#!/bin/sh\ntouch \"$(dirname \"$0\")/started\"\n");
         Assert.Contains("Update installed successfully!", Run(dir, "update.zip"));
         Assert.False(File.Exists(Path.Combine(dir, "old.txt")));
