@@ -22,11 +22,12 @@ namespace Updater
 
             Console.WriteLine("Waiting for main application to close...");
             Thread.Sleep(3000);
+            foreach (var process in Process.GetProcessesByName("windowsServerApp")) process.WaitForExit();
 
             try
             {
                 Console.WriteLine("Installing update...");
-                // Delete old application files except the update file.
+                // Delete old application files except the update file and those in use.
                 if (Directory.Exists(outputDir))
                 {
                     string updateFullPath = Path.GetFullPath(updateFilePath);
@@ -36,7 +37,7 @@ namespace Updater
                         {
                             continue;
                         }
-                        File.Delete(file);
+                        try { File.Delete(file); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                     }
                 }
                 // Extract update files.

@@ -7,7 +7,6 @@ using Xunit;
 
 public class UpdaterTests
 {
-    // The updater clears the folder it runs from, so each run gets a folder of its own.
     static string NewAppDir()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
@@ -42,7 +41,8 @@ public class UpdaterTests
     public void InstallsUpdateAndStartsApp()
     {
         string dir = NewAppDir();
-        File.WriteAllText(Path.Combine(dir, "old.txt"), "old");
+        File.Copy("/bin/sh", Path.Combine(dir, "windowsServerApp"));
+        Process.Start(Path.Combine(dir, "windowsServerApp"), $"-c \"sleep 5; echo > {dir}/old.txt\"");
         File.WriteAllText(Directory.CreateDirectory(Path.Combine(dir, "docs")).FullName + "/readme.txt", "old");
         MakeZip(Path.Combine(dir, "update.zip"), "#!/bin/sh\ntouch \"$(dirname \"$0\")/started\"\n");
         Assert.Contains("Update installed successfully!", Run(dir, "update.zip"));
